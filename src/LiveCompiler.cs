@@ -64,9 +64,8 @@ public class LiveCompiler{
 
     public bool compile(){
         // A timestamp to the millisecond keeps each output name distinct, e.g.
-        // 2024-03-05_02-07-09.123. The "hh" pattern is a 12-hour clock, so morning and evening
-        // runs can share a name.
-        var name_suffix = System.DateTime.Now.ToString("yyyy-MM-dd_hh-mm-ss.fff");
+        // 2024-03-05_02-07-09.123.
+        var name_suffix = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss.fff");
         return compile(name_suffix);
     }
 
