@@ -109,7 +109,7 @@ public class Player{ public void hello(){ Log.Info(""hello""); } }
 
         Assert.True(code == 0, output);
         var dll = Path.Combine(live_folder(csproj), "Game_001.dll");
-        Assert.True(File.Exists(Path.Combine(live_folder(csproj), "Game_001.pdb")));
+        Assert.True(File.Exists(Path.ChangeExtension(dll, ".pdb")));
         using var pe = new PEReader(File.OpenRead(dll));
         var metadata = pe.GetMetadataReader();
         var type_names = metadata.TypeDefinitions
