@@ -32,15 +32,18 @@ public class LiveCompiler{
     string csproj_folder;
     string csproj_name;
     string assembly_name;
+    bool   allow_unsafe_blocks;
 
     /// <summary>
-    /// Clears earlier sources, symbols and file list so a repeated call starts from this project
-    /// alone.
+    /// Clears earlier sources, symbols, file and reference lists and the unsafe flag so a repeated
+    /// call starts from this project alone.
     /// </summary>
     public void init(string csproj_path){
         loaded_sources.Clear();
         defines.Clear();
         cs_files.Clear();
+        references_files_paths.Clear();
+        allow_unsafe_blocks = false;
 
         load_cproj(csproj_path);
 
@@ -179,15 +182,15 @@ public class LiveCompiler{
 
                         case "AllowUnsafeBlocks":
                             allow_unsafe = true;
+                            allow_unsafe_blocks = true;
                             continue;
 
                         case "LangVersion":{
                             node.InnerText = node.InnerText.Replace(".0", "");
                             // After ".0" is removed, e.g. "9.0" becomes "9" and is replaced by
                             // "7.2". A value that is not an integer, such as "latest" or "7.3",
-                            // makes int.Parse throw, and the outer catch then ends parsing of the
-                            // whole project.
-                            if (int.Parse(node.InnerText) > 8){
+                            // is kept as given.
+                            if (int.TryParse(node.InnerText, out var lang_version) && lang_version > 8){
                                 node.InnerText = "7.2";
                             }
                             break;
@@ -195,9 +198,8 @@ public class LiveCompiler{
                         case "FileAlignment":      compile_arg = "filealign"; break;
                         case "DefineConstants": {
                             compile_arg = "define"; 
-                            // The split keeps empty entries, so a trailing ';' yields an empty
-                            // symbol.
-                            defines.AddRange(node.InnerText.Split(';'));
+                            // Empty entries are dropped, so a trailing ';' yields no empty symbol.
+                            defines.AddRange(node.InnerText.Split(';', StringSplitOptions.RemoveEmptyEntries));
                             break;
                         }
                         case "WarningLevel":       compile_arg = "warn"; break;
@@ -344,7 +346,7 @@ public class LiveCompiler{
         assembly_name = csproj_name + "_" + name_suffix;
 
         // CompilerOptions
-        var options = new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary);
+        var options = new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, allowUnsafe: allow_unsafe_blocks);
         // Uses whatever trees are loaded at call time, so load_sources must run first or the
         // library is empty.
         var compilation = CSharpCompilation.Create(assembly_name, loaded_sources.Values, assembly_references, options);

@@ -120,6 +120,19 @@ public class Player{ public void hello(){ Log.Info(""hello""); } }
     }
 
     [Fact]
+    public void command_line_reads_latest_language_and_unsafe_blocks(){
+        var csproj = make_project(("Player.cs", "public unsafe class Player{ public int read(int* p){ return *p; } }"));
+        File.WriteAllText(csproj, File.ReadAllText(csproj)
+            .Replace("<LangVersion>9.0</LangVersion>", "<LangVersion>latest</LangVersion>")
+            .Replace("<AllowUnsafeBlocks>false</AllowUnsafeBlocks>", "<AllowUnsafeBlocks>true</AllowUnsafeBlocks>"));
+
+        var (code, output, _) = run_main(csproj, "003");
+
+        Assert.True(code == 0, output);
+        Assert.Contains("Player", File.ReadAllText(Path.Combine(live_folder(csproj), "Game_003.dll")));
+    }
+
+    [Fact]
     public void library_compile_names_output_by_24_hour_timestamp(){
         var csproj = make_project(("Player.cs", "public class Player{}"), ("Enemy.cs", "public class Enemy{}"));
 
