@@ -92,6 +92,14 @@ public class LiveCompilerTests{
         return Path.Combine(Path.GetDirectoryName(csproj_path)!, "Library", "Live");
     }
 
+    static string[] type_names(string dll){
+        using var pe = new PEReader(File.OpenRead(dll));
+        var metadata = pe.GetMetadataReader();
+        return metadata.TypeDefinitions
+            .Select(h => metadata.GetString(metadata.GetTypeDefinition(h).Name))
+            .ToArray();
+    }
+
     [Fact]
     public void command_line_compiles_a_project(){
         var csproj = make_project(
@@ -110,13 +118,9 @@ public class Player{ public void hello(){ Log.Info(""hello""); } }
         Assert.True(code == 0, output);
         var dll = Path.Combine(live_folder(csproj), "Game_001.dll");
         Assert.True(File.Exists(Path.ChangeExtension(dll, ".pdb")));
-        using var pe = new PEReader(File.OpenRead(dll));
-        var metadata = pe.GetMetadataReader();
-        var type_names = metadata.TypeDefinitions
-            .Select(h => metadata.GetString(metadata.GetTypeDefinition(h).Name))
-            .ToArray();
-        Assert.Contains("Player", type_names);
-        Assert.Contains("Enemy",  type_names);
+        var names = type_names(dll);
+        Assert.Contains("Player", names);
+        Assert.Contains("Enemy",  names);
     }
 
     [Fact]
@@ -129,7 +133,7 @@ public class Player{ public void hello(){ Log.Info(""hello""); } }
         var (code, output, _) = run_main(csproj, "003");
 
         Assert.True(code == 0, output);
-        Assert.Contains("Player", File.ReadAllText(Path.Combine(live_folder(csproj), "Game_003.dll")));
+        Assert.Contains("Player", type_names(Path.Combine(live_folder(csproj), "Game_003.dll")));
     }
 
     [Fact]
