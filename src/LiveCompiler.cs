@@ -45,9 +45,9 @@ public class LiveCompiler{
         references_files_paths.Clear();
         allow_unsafe_blocks = false;
 
-        load_cproj(csproj_path);
+        load_csproj(csproj_path);
 
-        // Built after load_cproj because the conditional symbols come from DefineConstants;
+        // Built after load_csproj because the conditional symbols come from DefineConstants;
         // building it earlier would parse every file with no symbols.
         ParseOptions = new CSharpParseOptions(
             LanguageVersion.CSharp9,
@@ -72,7 +72,7 @@ public class LiveCompiler{
         return compile(name_suffix);
     }
 
-    void load_cproj(string csproj_path){
+    void load_csproj(string csproj_path){
         // A bare file name has no directory, so the folder falls back to "" and paths resolve
         // against the working directory.
         csproj_folder = Path.GetDirectoryName(csproj_path)??"";
