@@ -68,7 +68,7 @@ public class LiveCompiler{
     public bool compile(){
         // A timestamp to the millisecond keeps each output name distinct, e.g.
         // 2024-03-05_02-07-09.123.
-        var name_suffix = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss.fff");
+        var name_suffix = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss.fff");
         return compile(name_suffix);
     }
 
@@ -104,9 +104,8 @@ public class LiveCompiler{
 
             for (int j = 0; j != prop_groups.Count; j++){
                 var group = prop_groups.Item(j);
-                var group_name = group.Name;
 
-                switch (group_name){
+                switch (group.Name){
                 case "PropertyGroup":{
                     bool is_release = false;
                     bool is_debug   = false;
