@@ -148,7 +148,7 @@ public class LiveCompiler{
                             continue;
                         }
 
-                        // see: docs.microsoft.com    /en-us/dotnet/csharp/language-reference/compiler-options/listed-alphabetically
+                        // see: docs.microsoft.com/en-us/dotnet/csharp/language-reference/compiler-options/listed-alphabetically
 
                         string compile_arg = null;
                         switch (node.Name){
@@ -359,7 +359,7 @@ public class LiveCompiler{
         var     pdbStream = new MemoryStream();
         // Passing the absolute symbol path also gives absolute paths in diagnostics; a relative
         // one gives relative paths in compiler errors.
-        var     emitOptions = new EmitOptions(false, DebugInformationFormat.PortablePdb, symbol_path); // for some reason the compiler gives absolute paths in diagnostics despite providing pdb path (non-absolute causes relative path in compiler errors)
+        var     emitOptions = new EmitOptions(false, DebugInformationFormat.PortablePdb, symbol_path);
         Log.Info("\nEmitting...\n");
         // Emits to memory first so nothing is written to disk when compilation fails.
         var result = compilation.Emit(peStream, pdbStream, null, null, null, emitOptions);
