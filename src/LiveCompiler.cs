@@ -139,8 +139,8 @@ public class LiveCompiler{
                     for (int i_compiler_option = 0; i_compiler_option != group.ChildNodes.Count; i_compiler_option++){
                         var node = group.ChildNodes[i_compiler_option];
                         Log.Dbg("#csproj: Name: "      + node!.Name);
-                        Log.Dbg("#csproj: Value: "     + node!.Value);
-                        Log.Dbg("#csproj: InnerText: " + node!.InnerText);
+                        Log.Dbg("#csproj: Value: "     + node.Value);
+                        Log.Dbg("#csproj: InnerText: " + node.InnerText);
 
                         // Options switched off need no argument and are skipped before the name
                         // switch.
@@ -240,8 +240,8 @@ public class LiveCompiler{
                     for (int i = 0; i != group.ChildNodes.Count; i++){
                         var node = group.ChildNodes[i];
                         Log.Dbg("#csproj: Name: "      + node!.Name);
-                        Log.Dbg("#csproj: Value: "     + node!.Value);
-                        Log.Dbg("#csproj: InnerText: " + node!.InnerText);
+                        Log.Dbg("#csproj: Value: "     + node.Value);
+                        Log.Dbg("#csproj: InnerText: " + node.InnerText);
 
                         switch (node.Name){
                         case "Compile":{
